@@ -1,0 +1,8 @@
+using System;
+
+namespace Dalnerix.OptimaSaaS.Platform;
+
+/// <summary>
+/// Zdarzenie postępu procesu runtime.
+/// </summary>
+internal sealed record DesktopRuntimeProgress(DesktopRuntimeStage Stage, Version Version, long Received, long? Total);

@@ -1,0 +1,10 @@
+namespace Dalnerix.OptimaSaaS.Installer;
+
+/// <summary>
+/// Language of the installer UI.
+/// </summary>
+public enum UiLanguage
+{
+	Polish,
+	English,
+}
