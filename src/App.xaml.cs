@@ -59,7 +59,7 @@ public partial class App
 
         // Any action other than Install restarts from a temporary copy when MustRelaunch says so
         // for the installed location, and this process then exits.
-        if (action != SetupAction.Install && SetupCommand.MustRelaunch(Environment.ProcessPath ?? "", InstallService.CurrentLocation()))
+        if (action != SetupAction.Wizard && SetupCommand.MustRelaunch(Environment.ProcessPath ?? "", InstallService.CurrentLocation()))
         {
             RelaunchFromTemp(e.Args);
             Shutdown();

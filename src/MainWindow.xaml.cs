@@ -686,7 +686,7 @@ public partial class MainWindow : FluentWindow
         }
         // Also checks the real feature state, so the retry counts as successful even when the step
         // reports failure but the feature ended up enabled.
-        bool enabled = _net35Enabled() || outcome is FrameworkStepResult.Enabled or FrameworkStepResult.RestartRequired;
+        bool enabled = _net35Enabled() || outcome is FrameworkStepResult.Done or FrameworkStepResult.RestartRequired;
         InstallLog.Write($".NET 3.5: ponowna proba z ekranu koncowego -> {outcome}");
         if (enabled)
         {

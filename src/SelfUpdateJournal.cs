@@ -2,15 +2,6 @@ using System.IO;
 
 namespace Dalnerix.OptimaSaaS.Installer;
 
-/// <summary>What startup found of an updater interrupted after it stepped the program aside.</summary>
-public enum RecoveryOutcome
-{
-    None,
-    Restored,
-    Blocked,
-    Failed,
-}
-
 /// <summary>The outcome, the folder it was restored from and any exception, for the caller to show or log.</summary>
 /// <param name="Backup">The previous-version folder behind the outcome, or <c>null</c> when there was none.</param>
 /// <param name="Error">The exception behind a failure, or <c>null</c>.</param>

@@ -2,16 +2,6 @@ using System.Globalization;
 
 namespace Dalnerix.OptimaSaaS.Installer;
 
-/// <summary>Installer interface languages.</summary>
-public enum UiLanguage
-{
-    /// <summary>
-    /// Any value other than Pl falls through to English in S and to en-US formatting in Culture.
-    /// </summary>
-    Pl,
-    En
-}
-
 /// <summary>
 /// All strings the installer shows, in Polish and English.
 /// </summary>
@@ -21,7 +11,7 @@ public static class Strings
     /// This is shared, mutable static state that every string reads. Polish is the default until
     /// something sets another value.
     /// </summary>
-    public static UiLanguage Current { get; set; } = UiLanguage.Pl;
+    public static UiLanguage Current { get; set; } = UiLanguage.Polish;
 
     /// <summary>
     /// Both texts are built before the choice is made, so interpolated arguments are evaluated for
@@ -29,7 +19,7 @@ public static class Strings
     /// switch each property returns the new language the next time it is read. Any value other than
     /// Pl yields the English text.
     /// </summary>
-    private static string S(string pl, string en) => Current == UiLanguage.Pl ? pl : en;
+    private static string S(string pl, string en) => Current == UiLanguage.Polish ? pl : en;
 
     /// <summary>
     /// The title is the same in every language.
@@ -719,7 +709,7 @@ public static class Strings
     /// This follows Current the same way S does. It decides the decimal separator used by Number:
     /// the same 1.5 becomes "1,5" in Polish and "1.5" in English.
     /// </summary>
-    private static CultureInfo Culture => CultureInfo.GetCultureInfo(Current == UiLanguage.Pl ? "pl-PL" : "en-US");
+    private static CultureInfo Culture => CultureInfo.GetCultureInfo(Current == UiLanguage.Polish ? "pl-PL" : "en-US");
 
     /// <summary>
     /// A null or empty version yields an empty string, so callers can splice the result in without

@@ -24,14 +24,14 @@ public static class SystemRequirements
         {
             if (isServer)
                 return build >= WindowsServer2019Build
-                    ? SystemSupport.Full
+                    ? SystemSupport.Supported
                     : SystemSupport.Unsupported;
             // Client x64 at build 22000 or later is Full. Builds from 14393 to 21999 are only
             // Minimum, so 19045 gives Minimum.
             if (build >= Windows11Build)
-                return SystemSupport.Full;
+                return SystemSupport.Supported;
             return build >= Windows10MinimumBuild
-                ? SystemSupport.Minimum
+                ? SystemSupport.Windows10EndOfSupport
                 : SystemSupport.Unsupported;
         }
 
@@ -39,7 +39,7 @@ public static class SystemRequirements
         // 22000, x86 and everything else is Unsupported.
         return architecture == Architecture.Arm64
                && build >= Windows11Build
-            ? SystemSupport.Full
+            ? SystemSupport.Supported
             : SystemSupport.Unsupported;
     }
 }

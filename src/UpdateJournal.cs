@@ -16,7 +16,7 @@ public sealed record UpdateJournal(
     IReadOnlyList<JournalBackup> Backups,
     IReadOnlyList<RegisteredLibrary> Registrations,
     string Drivers,
-    RegistrySnapshotData LegacyEntry,
+    RegistrySnapshotData? LegacyEntry,
     bool DesktopShortcut,
     bool StartMenuShortcut,
     string PreviousVersion,
@@ -41,11 +41,15 @@ public sealed record UpdateJournal(
             // record declares them non-nullable. Such a journal is rejected rather than
             // half-recovered. A missing PreviousVersion becomes "" instead.
             return journal?.Backups is { } && journal.Registrations is { } && journal.Drivers is { }
+                && journal.Backups.All(b => b is { Directory: not null, Backup: not null })
+                && journal.Registrations.All(r => r is { Path: not null })
                 ? journal with { PreviousVersion = journal.PreviousVersion ?? "" }
                 : null;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or FormatException or OverflowException or ArgumentException or IndexOutOfRangeException)
         {
+            // A half-written journal (process died during Save) must not keep a fresh installation
+            // unusable on every later start - the caller removes it and carries on.
             return null;
         }
     }

@@ -5,4 +5,4 @@ namespace Dalnerix.OptimaSaaS.Platform;
 /// <summary>
 /// Zdarzenie postępu procesu runtime.
 /// </summary>
-internal sealed record DesktopRuntimeProgress(DesktopRuntimeStage Stage, Version Version, long Received, long? Total);
+internal sealed record DesktopRuntimeProgress(DesktopRuntimeStage Stage, Version Version, long Received = 0, long? Total = null);
