@@ -377,7 +377,9 @@ public static class InstallService
         report(0, Strings.CheckingApplication);
         if (AppRunningForOtherUsers() > 0) throw new InvalidOperationException(Strings.AppRunningForOtherUsers);
         if (IsAppRunning()) throw new InvalidOperationException(Strings.AppRunning);
+        // As at the start: no location, nothing to uninstall (a relative path would point into the system folder).
         var directory = CurrentLocation();
+        if (directory.Length == 0) throw new PermanentInstallException(Strings.NothingToUninstall);
         var drivers = Path.Combine(directory, DriversFolder);
         InstallLog.Write($"Deinstalacja z {directory}");
 
