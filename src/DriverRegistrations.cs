@@ -29,7 +29,7 @@ public static class DriverRegistrations
             var value = BeforeNull(server).Trim().Trim('"');
             // Relative paths, or values with arguments after the quoted path, are skipped because
             // they cannot be matched against the folder.
-            if (value.Length == 0 || !Path.IsPathFullyQualified(value))
+            if (value.Length == 0 || value.Contains('"') || !Path.IsPathFullyQualified(value))
                 return null;
             var serverPath = Path.GetFullPath(value);
             return serverPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? new RegisteredLibrary(serverPath, false, is32Bit) : null;
