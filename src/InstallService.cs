@@ -114,7 +114,8 @@ public static class InstallService
                     process.Kill(entireProcessTree: true);
                     process.WaitForExit(wait);
                 }
-                catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception)
+                // Kill reports a process of the tree it could not end as an AggregateException.
+                catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or AggregateException)
                 {
                     InstallLog.Write($"Nie zamknieto programu PID {process.Id}: {e.Message}");
                 }
@@ -544,11 +545,17 @@ public static class InstallService
         try
         {
             var shortcut = shell.CreateShortcut(link);
-            shortcut.TargetPath = target;
-            shortcut.WorkingDirectory = Path.GetDirectoryName(target);
-            shortcut.IconLocation = target + ",0";
-            shortcut.Save();
-            Marshal.FinalReleaseComObject(shortcut);
+            try
+            {
+                shortcut.TargetPath = target;
+                shortcut.WorkingDirectory = Path.GetDirectoryName(target);
+                shortcut.IconLocation = target + ",0";
+                shortcut.Save();
+            }
+            finally
+            {
+                Marshal.FinalReleaseComObject(shortcut);
+            }
         }
         finally
         {
