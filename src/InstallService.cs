@@ -192,8 +192,7 @@ public static class InstallService
         }
 
         report(0, Strings.CheckingApplication);
-        if (AppRunningForOtherUsers() > 0) throw new InvalidOperationException(Strings.AppRunningForOtherUsers);
-        if (IsAppRunning()) throw new InvalidOperationException(Strings.AppRunning);
+        EnsureAppClosed();
         if (SetupCommand.MustRelaunch(Environment.ProcessPath ?? "", directory)) throw new PermanentInstallException(Strings.RunFromInstallFolder);
         using var payload = OpenPayload() ?? throw new PermanentInstallException(Strings.MissingPayload);
 
@@ -376,8 +375,7 @@ public static class InstallService
         }
 
         report(0, Strings.CheckingApplication);
-        if (AppRunningForOtherUsers() > 0) throw new InvalidOperationException(Strings.AppRunningForOtherUsers);
-        if (IsAppRunning()) throw new InvalidOperationException(Strings.AppRunning);
+        EnsureAppClosed();
         // As at the start: no location, nothing to uninstall (a relative path would point into the system folder).
         var directory = CurrentLocation();
         if (directory.Length == 0) throw new PermanentInstallException(Strings.NothingToUninstall);
@@ -503,6 +501,14 @@ public static class InstallService
     {
         using var self = Process.GetCurrentProcess();
         return self.SessionId;
+    }
+
+    /// <summary>The first step of install and uninstall: the program must not run in any session.</summary>
+    private static void EnsureAppClosed()
+    {
+        var (own, other) = AppSessions();
+        if (other.Count > 0) throw new InvalidOperationException(Strings.AppRunningForOtherUsers);
+        if (own.Count > 0) throw new InvalidOperationException(Strings.AppRunning);
     }
 
     private static (IReadOnlyList<int> Own, IReadOnlyList<int> Other) AppSessions()
