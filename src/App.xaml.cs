@@ -57,7 +57,7 @@ public partial class App
             return;
         }
 
-        // Any action other than Install restarts from a temporary copy when MustRelaunch says so
+        // Any action other than Wizard restarts from a temporary copy when MustRelaunch says so
         // for the installed location, and this process then exits.
         if (action != SetupAction.Wizard && SetupCommand.MustRelaunch(Environment.ProcessPath ?? "", InstallService.CurrentLocation()))
         {

@@ -17,7 +17,7 @@ public static class Strings
     /// Both texts are built before the choice is made, so interpolated arguments are evaluated for
     /// both languages. Current is read on every call and nothing is cached, so after a language
     /// switch each property returns the new language the next time it is read. Any value other than
-    /// Pl yields the English text.
+    /// Polish yields the English text.
     /// </summary>
     private static string S(string pl, string en) => Current == UiLanguage.Polish ? pl : en;
 

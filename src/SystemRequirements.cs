@@ -26,8 +26,8 @@ public static class SystemRequirements
                 return build >= WindowsServer2019Build
                     ? SystemSupport.Supported
                     : SystemSupport.Unsupported;
-            // Client x64 at build 22000 or later is Full. Builds from 14393 to 21999 are only
-            // Minimum, so 19045 gives Minimum.
+            // Client x64 at build 22000 or later is Supported. Builds from 14393 to 21999 are only
+            // Windows10EndOfSupport, so 19045 gives Windows10EndOfSupport.
             if (build >= Windows11Build)
                 return SystemSupport.Supported;
             return build >= Windows10MinimumBuild
@@ -35,7 +35,7 @@ public static class SystemRequirements
                 : SystemSupport.Unsupported;
         }
 
-        // Arm64 is Full only from the Windows 11 build, whether server or client. Arm64 below
+        // Arm64 is Supported only from the Windows 11 build, whether server or client. Arm64 below
         // 22000, x86 and everything else is Unsupported.
         return architecture == Architecture.Arm64
                && build >= Windows11Build
