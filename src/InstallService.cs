@@ -240,13 +240,15 @@ public static class InstallService
             var removedPrevious = false;
             try
             {
+                // A stop confirmed during the backup rolls back here, before anything is removed.
+                token.ThrowIfCancellationRequested();
                 if (installed)
                 {
                     report(35, Strings.RemovingPrevious);
                 }
                 if (legacy)
                 {
-                    RemoveLegacy(installedVersion, installedLocation);
+                    result.RestartRequired |= RemoveLegacy(installedVersion, installedLocation);
                     removedPrevious = true;
                     Done(Strings.InstallLegacyRemoved(installedVersion));
                     if (options.FailAfterLegacyForTest) throw new InvalidOperationException("Blad testowy po odinstalowaniu 5.1 (--test-fail-after-legacy)");
@@ -630,9 +632,10 @@ public static class InstallService
 
     /// <summary>
     /// Uninstalls 5.1 with its own registered uninstaller. When that is Windows Installer and it no
-    /// longer knows the product, the entry and the folder are removed instead.
+    /// longer knows the product, the entry and the folder are removed instead. True when the
+    /// uninstaller asks for a restart.
     /// </summary>
-    private static void RemoveLegacy(string version, string location)
+    private static bool RemoveLegacy(string version, string location)
     {
         var command = UninstallCommand.Parse(LegacyViews.Select(view => ReadValue(Product.LegacyUninstallKey, view, "UninstallString"))
             .FirstOrDefault(v => v is not null) ?? "");
@@ -652,7 +655,7 @@ public static class InstallService
                 root.DeleteSubKeyTree(Product.LegacyUninstallKey, throwOnMissingSubKey: false);
             }
             if (location.Length > 0) FolderTree.TryDelete(location);
-            return;
+            return false;
         }
         int? code;
         try
@@ -667,6 +670,7 @@ public static class InstallService
         InstallLog.Write($"Deinstalator 5.1: {command.File} {command.Arguments} - kod {code?.ToString() ?? "brak"}");
         // 3010 and 1641 are Windows Installer's "removed, restart needed".
         if (code is not (0 or 1641 or 3010)) throw new InvalidOperationException(Strings.LegacyUninstallFailed(version));
+        return code is 1641 or 3010;
     }
 
     /// <summary>

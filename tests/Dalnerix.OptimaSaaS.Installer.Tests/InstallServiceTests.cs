@@ -15,7 +15,8 @@ public sealed class InstallServiceTests : IDisposable
     {
         var payload = InstallService.PayloadVersion();
 
-        Assert.StartsWith("6.0.0", payload);
+        // Exactly Version: a commit hash would make two builds of one version differ.
+        Assert.Equal("6.0.0", payload);
         Assert.False(Versions.IsDowngrade("6.0.0", payload));
         Assert.False(Versions.IsDowngrade(payload, payload));
         // Proves the version is readable: an unreadable one would never count as a downgrade.
