@@ -121,11 +121,7 @@ public partial class App
         if (Path.GetFileName(exe).StartsWith(TempCopyPrefix, StringComparison.OrdinalIgnoreCase)
             && SetupCommand.MustRelaunch(exe, dir))
         {
-            var cleanup = new System.Diagnostics.ProcessStartInfo(SystemTools.Cmd, $"/c timeout /t 3 /nobreak > nul & rd /s /q \"{dir}\"");
-            cleanup.CreateNoWindow = true;
-            cleanup.UseShellExecute = false;
-            cleanup.WorkingDirectory = SystemTools.WorkingDirectory;
-            System.Diagnostics.Process.Start(cleanup)?.Dispose();
+            InstallService.DeleteFolderLater(dir);
         }
         base.OnExit(e);
     }

@@ -745,7 +745,13 @@ public static class InstallService
     }
 
     /// <summary>Removes the folder once this process has ended, the way App.OnExit removes a temporary copy.</summary>
-    private static void RemoveAfterExit(string directory) => AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+    private static void RemoveAfterExit(string directory) => AppDomain.CurrentDomain.ProcessExit += (_, _) => DeleteFolderLater(directory);
+
+    /// <summary>
+    /// Deletes a folder that holds the running exe: a detached cmd waits about 3 seconds, so the
+    /// exe has exited, and then deletes the whole folder.
+    /// </summary>
+    public static void DeleteFolderLater(string directory)
     {
         var cleanup = new ProcessStartInfo(SystemTools.Cmd, $"/c timeout /t 3 /nobreak > nul & rd /s /q \"{directory}\"")
         {
@@ -754,7 +760,7 @@ public static class InstallService
             WorkingDirectory = SystemTools.WorkingDirectory,
         };
         Process.Start(cleanup)?.Dispose();
-    };
+    }
 
     /// <summary>The product's state as Windows Installer knows it; -1 for a product it does not know.</summary>
     [DllImport("msi.dll", CharSet = CharSet.Unicode)]
