@@ -395,13 +395,8 @@ public static class InstallService
         Done(registrations.Count > 0 ? Strings.UninstallDrivers(unregistered, registrations.Count) : Strings.UninstallNoDrivers);
 
         report(25, Strings.RemovingShortcuts);
-        var shortcuts = 0;
-        foreach (var link in new[] { DesktopShortcut, StartMenuShortcut }.Where(File.Exists))
-        {
-            File.Delete(link);
-            InstallLog.Write($"Usunieto skrot {link}");
-            shortcuts++;
-        }
+        var shortcuts = new[] { DesktopShortcutExists(), StartMenuShortcutExists() }.Count(exists => exists);
+        SetShortcuts(directory, desktop: false, startMenu: false);
         Done(Strings.UninstallShortcuts(shortcuts));
 
         report(30, Strings.RemovingFiles);
