@@ -219,7 +219,7 @@ public partial class App
         {
             // The Global\ prefix makes the lock visible across sessions, so installers run by
             // other users are detected too.
-            var mutex = InstallerInstances.TryAcquire("Global\\Dalnerix.OptimaSaaS.Installer");
+            var mutex = InstallerInstances.TryAcquire(InstallerInstances.LockName);
             if (mutex != null) { return mutex; }
 
             var others = InstallerInstances.FindOthers();

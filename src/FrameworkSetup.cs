@@ -244,7 +244,7 @@ public static class FrameworkSetup
         // The 64-bit view is used so the policy is written where Windows Update reads it
         // regardless of process bitness.
         return new WsusBypass(RegistryHive.LocalMachine, RegistryView.Registry64, WsusBypass.MachinePolicyKeys,
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Servicing", new RegistryJournalStore("WsusBypass"),
+            WsusBypass.MachineServicingKey, new RegistryJournalStore(RegistryJournalStore.WsusBypassValue),
             running => Run(net, running ? "start wuauserv" : "stop wuauserv", 120_000));
     }
 

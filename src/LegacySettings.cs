@@ -45,7 +45,7 @@ public static class LegacySettings
     {
         try
         {
-            var configFile = Path.Combine(programDirectory, "config.xml");
+            var configFile = Path.Combine(programDirectory, ProgramSettingsFile.LegacyConfigFile);
             return File.Exists(configFile) ? Language(File.ReadAllText(configFile)) : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
@@ -67,11 +67,11 @@ public static class LegacySettings
             return false; // No settings file, or already checked.
 
         var user = ProgramSettingsFile.UserSettingsOf(root);
-        var fixedUrl = user["UserAppUrl"] is JsonValue url
+        var fixedUrl = user[ProgramSettingsFile.UserAppUrl] is JsonValue url
             && url.TryGetValue<string>(out var value)
             && string.Equals(value.Trim().TrimEnd('/'), Production51, StringComparison.OrdinalIgnoreCase);
         if (fixedUrl)
-            user["UserAppUrl"] = Production60;
+            user[ProgramSettingsFile.UserAppUrl] = Production60;
 
         // The flag is written even when the address did not match, so the check runs once per
         // settings file.
@@ -141,7 +141,7 @@ public static class LegacySettings
             }
         }
         // Set even when config.xml held nothing usable, and it counts as a change the first time.
-        Set("Migrated51", true);
+        Set(ProgramSettingsFile.Migrated51, true);
 
         // Migrated settings already point where intended, so the later 5.1 address check is marked
         // done as well.
@@ -176,16 +176,16 @@ public static class LegacySettings
 
     /// <summary>Whether the installer section already carries the 6.0 check's flag.</summary>
     private static bool IsService60Checked(JsonObject root)
-        => root["Installer"]?["Service60Checked"] is JsonValue flag && flag.TryGetValue<bool>(out var done) && done;
+        => root[ProgramSettingsFile.InstallerSection]?[ProgramSettingsFile.Service60Checked] is JsonValue flag && flag.TryGetValue<bool>(out var done) && done;
 
     private static void MarkService60Checked(JsonObject root)
     {
-        if (root["Installer"] is not JsonObject installer)
+        if (root[ProgramSettingsFile.InstallerSection] is not JsonObject installer)
         {
             installer = new JsonObject();
-            root["Installer"] = installer;
+            root[ProgramSettingsFile.InstallerSection] = installer;
         }
-        installer["Service60Checked"] = true;
+        installer[ProgramSettingsFile.Service60Checked] = true;
     }
 
     /// <summary>The number in <paramref name="text"/>, or <c>null</c> when it holds none.</summary>

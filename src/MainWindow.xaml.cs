@@ -509,7 +509,7 @@ public partial class MainWindow : FluentWindow
     /// </summary>
     private void BuildSummary()
     {
-        ProductValue.Text = "Dalnerix ERP Optima SaaS";
+        ProductValue.Text = Product.Name;
         VersionValue.Text = _mode == SetupMode.Install || _installedVersion.Length == 0
             ? _payloadVersion
             : Strings.VersionWithInstalled(_payloadVersion, _installedVersion);
@@ -782,7 +782,7 @@ public partial class MainWindow : FluentWindow
 
     private void OnNetFx48License(object sender, RoutedEventArgs e)
     {
-        OpenAsUser("https://dotnet.microsoft.com/download/dotnet-framework/net48");
+        OpenAsUser(FrameworkSetup.NetFx48Page);
     }
 
     /// <summary>
@@ -835,7 +835,7 @@ public partial class MainWindow : FluentWindow
             case Finish:
                 if (!_uninstalled && LaunchCheck.IsChecked.GetValueOrDefault())
                 {
-                    ProcessStartInfo startInfo = new ProcessStartInfo(SystemTools.Explorer, "\"" + Path.Combine(_installDirectory, "Dalnerix ERP Optima SaaS.exe") + "\"");
+                    ProcessStartInfo startInfo = new ProcessStartInfo(SystemTools.Explorer, "\"" + Path.Combine(_installDirectory, Product.Exe) + "\"");
                     startInfo.UseShellExecute = false;
                     Process.Start(startInfo)?.Dispose();
                 }
@@ -1049,7 +1049,7 @@ public partial class MainWindow : FluentWindow
 
     private void StartPrevious()
     {
-        string exe = Path.Combine(_installedLocation, "Dalnerix ERP Optima SaaS.exe");
+        string exe = Path.Combine(_installedLocation, Product.Exe);
         if (_installedLocation.Length == 0 || !File.Exists(exe))
         {
             InstallLog.Write("Po przerwaniu nie uruchomiono poprzedniej wersji - brak " + exe);

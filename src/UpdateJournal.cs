@@ -68,7 +68,7 @@ public sealed record UpdateJournal(
 /// Przechowuje dziennik aktualizacji w HKLM, w 64-bitowym widoku rejestru
 /// otwieranym przez <see cref="RegistryKey.OpenBaseKey(RegistryHive, RegistryView)"/>.
 /// </summary>
-public sealed class RegistryJournalStore(string value = "UpdateJournal") : IUpdateJournalStore
+public sealed class RegistryJournalStore(string value = RegistryJournalStore.Value) : IUpdateJournalStore
 {
     public const RegistryHive Hive = RegistryHive.LocalMachine;
     public const RegistryView View = RegistryView.Registry64;

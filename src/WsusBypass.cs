@@ -146,7 +146,7 @@ public sealed class WsusBypass
 			{
 				// Set before the policies are removed; the original value is captured in state and
 				// written back on restore.
-				servicing!.SetValue(WsusBypass.RepairSourceName, 2, RegistryValueKind.DWord);
+				servicing!.SetValue(RepairSourceName, 2, RegistryValueKind.DWord);
 			}
 
 			// The service is stopped before the policies are removed and started again afterwards.
