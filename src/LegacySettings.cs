@@ -7,7 +7,7 @@ using Dalnerix.OptimaSaaS.Core;
 namespace Dalnerix.OptimaSaaS.Installer;
 
 /// <summary>
-/// Carries the previous build's config.xml values into the new build's settings.json and moves
+/// Carries the previous build's config.xml values into the new build's appsettings.json and moves
 /// a service address still set to the 5.1 endpoint to the 6.0 one.
 /// </summary>
 public static class LegacySettings
@@ -81,8 +81,8 @@ public static class LegacySettings
     }
 
     /// <summary>
-    /// Copies the config.xml values the new build reads into settings.json. Returns the keys whose
-    /// values changed, or <c>null</c> when settings.json is absent.
+    /// Copies the config.xml values the new build reads into appsettings.json. Returns the keys whose
+    /// values changed, or <c>null</c> when appsettings.json is absent.
     /// </summary>
     public static IReadOnlyList<string>? Migrate(string settingsFile, string configXml)
     {
@@ -128,7 +128,7 @@ public static class LegacySettings
             foreach (var name in new[] { "ProxyAddress", "ProxyPort", "ProxyUser" })
             {
                 // An element that is present but blank writes null, clearing any proxy value
-                // already in settings.json.
+                // already in appsettings.json.
                 if (config.Element(name) is not null)
                     Set(name, Text(name));
             }
