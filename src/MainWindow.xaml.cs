@@ -1191,36 +1191,22 @@ public partial class MainWindow : FluentWindow
     {
         // Called from the worker thread. Invoke blocks the worker until the UI has drawn the
         // update.
-        base.Dispatcher.Invoke((Action)delegate
-        {
-            ShowProgress(percent, text);
-        });
+        Dispatcher.Invoke(() => ShowProgress(percent, text));
     }
 
     private void AppendUninstallLog(string line)
     {
-        base.Dispatcher.Invoke(delegate
-        {
-            System.Windows.Controls.TextBlock progressLog = ProgressLog;
-            return progressLog.Text += "- " + line + "\n";
-        });
+        Dispatcher.Invoke(() => ProgressLog.Text += "- " + line + "\n");
     }
 
     private void ReportInstallProgress(int percent, string text)
     {
-        base.Dispatcher.Invoke((Action)delegate
-        {
-            ShowProgress(percent, text);
-        });
+        Dispatcher.Invoke(() => ShowProgress(percent, text));
     }
 
     private void AppendInstallLog(string line)
     {
-        base.Dispatcher.Invoke(delegate
-        {
-            System.Windows.Controls.TextBlock progressLog = ProgressLog;
-            return progressLog.Text += "- " + line + "\n";
-        });
+        Dispatcher.Invoke(() => ProgressLog.Text += "- " + line + "\n");
     }
 
     private enum SetupMode
